@@ -324,5 +324,5 @@ namespace Brarero
     /// <summary>
     /// Version is the build the running launcher reports as current to Newer.
     /// </summary>
-    static class BuildInfo { internal const string Version = "3.0.9844.22984"; internal const string Release = "20261214-124608"; }
+    static class BuildInfo { internal const string Version = "3.0.9844.22984"; internal const string Release = "20261214-124608"; internal const string DisplayVersion = Version + " (" + Release + ")"; }
 }
