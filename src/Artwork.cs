@@ -53,6 +53,13 @@ public class Artwork : Control
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
+        // A container that joins a form later raises no ParentChanged here, so the owner form is
+        // looked up again once the handle exists.
+        if (owner != null)
+            owner.Resize -= OwnerResized;
+        owner = FindForm();
+        if (owner != null)
+            owner.Resize += OwnerResized;
         UpdatePlayback();
     }
 

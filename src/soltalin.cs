@@ -185,8 +185,9 @@ namespace Brarero
                 bool healthy = false;
                 // Polls for up to 120 × 250 ms, about 30 seconds, and stops early if the new
                 // launcher exits. Only a healthy file holding this plan's token counts, as written
-                // by Acknowledge.
-                for (int i = 0; i < 120; i++) { string file = Path.Combine(stage, "healthy"); if (File.Exists(file) && File.ReadAllText(file) == p.token) { healthy = true; break; } if (child.HasExited) break; System.Threading.Thread.Sleep(250); }
+                // by Acknowledge; a read that meets the file still open for writing waits for the
+                // next poll.
+                for (int i = 0; i < 120; i++) { string file = Path.Combine(stage, "healthy"); try { if (File.Exists(file) && File.ReadAllText(file) == p.token) { healthy = true; break; } } catch (IOException) { } if (child.HasExited) break; System.Threading.Thread.Sleep(250); }
                 if (!healthy) throw new IOException("The updated launcher could not start. The previous version has been restored.");
                 Write(Path.Combine(stage, "result.txt"), "SUCCESS " + release.build);
                 TryDelete(marker); TryDelete(previous); TryDelete(Path.Combine(stage, "candidate.exe"));

@@ -25,6 +25,15 @@ namespace Brarero.Tests
                 Assert.That(Get<Artwork>(window, "hero").PreviewFrameCount, Is.GreaterThan(1));
                 Assert.That(All(window).OfType<Brand>().Count(), Is.EqualTo(1));
             }
+            // Artwork placed in a panel before the panel joins the form still finds the form whose
+            // minimizing pauses it (Xvfb has no window manager to minimize with).
+            using (var form = new Form())
+            {
+                var art = new Artwork(new System.Drawing.Bitmap(8, 8), new System.Drawing.Rectangle(0, 0, 8, 8)); var box = new Panel();
+                box.Controls.Add(art); form.Controls.Add(box); form.Show();
+                Assert.That(art.AnimationRunning, Is.True);
+                Assert.That(Get<Form>(art, "owner"), Is.SameAs(form));
+            }
         }
 
         [Test]
