@@ -187,7 +187,7 @@ namespace Brarero {
         /// does not load the folder's bundled opengl32.dll.
         /// </summary>
         internal static string PrepareNativeClient(string folder) {
-            string native = Path.Combine(folder, ".brarero-opengl");
+            string native = Path.Combine(folder, Updater.NativeRuntimeName);
             Directory.CreateDirectory(native);
             Updater.NoLinks(native);
             if (File.Exists(Path.Combine(native, "opengl32.dll")))
@@ -227,7 +227,7 @@ namespace Brarero {
                 try { File.AppendAllText(path, DateTimeOffset.Now.ToString("o") + " " + message + Environment.NewLine); }
                 catch (IOException) { } catch (UnauthorizedAccessException) { }
             };
-            log("Launcher 3.0.9844.22984, client folder " + folder);
+            log("Launcher " + BuildInfo.Version + ", client folder " + folder);
             try {
                 // A client already running from this folder or its OpenGL copy is reused when its
                 // window appears within 45 seconds. If it exits first, a new client is started. If
@@ -329,7 +329,7 @@ namespace Brarero {
         /// </summary>
         private static Process FindRunningClient(string folder) {
             string installed = Path.Combine(folder, "BrareroClient.exe");
-            string native = Path.Combine(folder, ".brarero-opengl", "BrareroClient.exe");
+            string native = Path.Combine(folder, Updater.NativeRuntimeName, "BrareroClient.exe");
             Process[] processes = Process.GetProcessesByName("BrareroClient");
             Process selected = null;
             foreach (Process process in processes) {

@@ -117,7 +117,7 @@ namespace Brarero
             // Runs only after the exact lookup fails, so table entries starting with "Checking "
             // keep their full translation. Both prefixes are 9 characters: "Checking foo.dll"
             // becomes "Verificando foo.dll". Portuguese and Spanish share this word.
-            if (text.StartsWith("Checking ")) return (lang == "pt" ? "Verificando " : "Verificando ") + text.Substring(9);
+            if (text.StartsWith("Checking ")) return "Verificando " + text.Substring(9);
             // Same prefix rule as above. "Updating" alone, with no trailing space, is matched by
             // the table instead.
             if (text.StartsWith("Updating ")) return (lang == "pt" ? "Atualizando " : "Actualizando ") + text.Substring(9);
@@ -138,7 +138,7 @@ namespace Brarero
         public static void Save(string path, string lang)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, Normalize(lang));
+            File.WriteAllText(path, Normalize(lang));
         }
     }
 
