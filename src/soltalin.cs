@@ -53,11 +53,11 @@ namespace Brarero
             // over the SHA-256 of body; PersistKeyInCsp false keeps the imported public key out of
             // the key store.
             using (var rsa = new RSACryptoServiceProvider()) { rsa.PersistKeyInCsp = false; rsa.FromXmlString(publicKey); if (!rsa.VerifyData(body, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(e.signature))) throw new InvalidDataException("Launcher signature verification failed."); }
-            LauncherRelease m = Updater.Json.Deserialize<LauncherRelease>(System.Text.Encoding.UTF8.GetString(body)); Version q;
+            LauncherRelease m = Updater.Json.Deserialize<LauncherRelease>(System.Text.Encoding.UTF8.GetString(body)); Version build;
             // The file path must name the object by its own hash, so a signed sha256 "ab…" allows
             // only "objects/ab….exe"; build must parse with major 3 or higher and size must lie
             // between 1024 bytes and MaxBinary.
-            if (m == null || m.schema != 1 || !Version.TryParse(m.build, out q) || q.Major < 3 || m.version == null || !System.Text.RegularExpressions.Regex.IsMatch(m.version, "^[0-9]{8}-[0-9]{6}$") || m.sha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(m.sha256, "^[a-f0-9]{64}$") || m.file != "objects/" + m.sha256 + ".exe" || m.size < 1024 || m.size > MaxBinary) throw new InvalidDataException("Unsupported launcher release.");
+            if (m == null || m.schema != 1 || !Version.TryParse(m.build, out build) || build.Major < 3 || m.version == null || !System.Text.RegularExpressions.Regex.IsMatch(m.version, "^[0-9]{8}-[0-9]{6}$") || m.sha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(m.sha256, "^[a-f0-9]{64}$") || m.file != "objects/" + m.sha256 + ".exe" || m.size < 1024 || m.size > MaxBinary) throw new InvalidDataException("Unsupported launcher release.");
             return m;
         }
         internal static bool Newer(LauncherRelease m, string current) { return new Version(m.build) > new Version(current); }
@@ -99,7 +99,7 @@ namespace Brarero
         /// Uses the built-in public key, the compiled build number as the current version, and the
         /// running executable as the file to replace.
         /// </summary>
-        public static LauncherUpdate Prepare(Action<string, int> report) { return Prepare(Download, "<RSAKeyValue><Modulus>kcBvLv6kfYJO7Si7gTREl5MPjAJsh95pbTazsGWFCX+Ab9Q7DEGJDN/nVV9S0oZQctSopasLi3BMWKmo0tS1FZd6SnXGWqXh/YzTQGWd5RlGC4GmSvY911UFG3yWYH1SNATSNa1o9HoZsUudq0fbu4ct6AS8t588VGjEVJEaWXY1GO83NsQmkIS8P71Z6/Apy9ZNJt8HB1x21i8R2bSoA8cB/9+ju4E4iPmwzoN3KzzRc0vDYvQo7u/lslb/QY6fQRe7UJDLvu0zAiGmMqjUX/r5JFgplWqDDpFzq14t0V/f4Fe9hcMcx2quDJW6X0SIar+yGJ1rLx6HwmJfirG7ott2JNcCQexUEL7bezAcPPdU0uLlYbJjsokOBRzlrh3fiA8mwLURewbzkL32utMIWNc4EVCbas9s1n8qSpweK5racH45GR1FvHb+f5Vql+1mgcAwk4zsSWs1LMFeAJee/i5KrdvlFaz04FPzFKRl3s34QRmVOfLg6P6L4u6A08gH</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", BuildInfo.Version, Executable, report); }
+        public static LauncherUpdate Prepare(Action<string, int> report) { return Prepare(Download, ReleaseKey.Xml, BuildInfo.Version, Executable, report); }
         /// <summary>
         /// Returns null when no newer build exists; otherwise returns a stage folder holding the
         /// signed manifest, a verified candidate and a plan, ready for Handoff.
@@ -121,7 +121,7 @@ namespace Brarero
             // The parent's id and start time together identify this exact process, so Apply can
             // tell it apart from a later process reusing the id. The token ties the healthy file
             // and the temp file name to this transaction.
-            using (var current1 = Process.GetCurrentProcess()) { Write(Path.Combine(stage, "plan.json"), Updater.Json.Serialize(new LauncherPlan { target = Path.GetFullPath(target), oldHash = Updater.HashFile(target), parent = current1.Id, started = current1.StartTime.ToUniversalTime().Ticks, token = Guid.NewGuid().ToString("N") })); }
+            using (var launcher = Process.GetCurrentProcess()) { Write(Path.Combine(stage, "plan.json"), Updater.Json.Serialize(new LauncherPlan { target = Path.GetFullPath(target), oldHash = Updater.HashFile(target), parent = launcher.Id, started = launcher.StartTime.ToUniversalTime().Ticks, token = Guid.NewGuid().ToString("N") })); }
             report("Launcher verified. Restarting automatically...", 100);
             return new LauncherUpdate { stage = stage, release = m };
         }
@@ -318,7 +318,7 @@ namespace Brarero
         }
     }
     /// <summary>
-    /// The same key text the public Prepare passes in, used by Apply and Acknowledge to recheck the
+    /// The key the public Prepare passes in, which Apply and Acknowledge also use to recheck the
     /// stored manifest.
     /// </summary>
     static class ReleaseKey { internal const string Xml = "<RSAKeyValue><Modulus>kcBvLv6kfYJO7Si7gTREl5MPjAJsh95pbTazsGWFCX+Ab9Q7DEGJDN/nVV9S0oZQctSopasLi3BMWKmo0tS1FZd6SnXGWqXh/YzTQGWd5RlGC4GmSvY911UFG3yWYH1SNATSNa1o9HoZsUudq0fbu4ct6AS8t588VGjEVJEaWXY1GO83NsQmkIS8P71Z6/Apy9ZNJt8HB1x21i8R2bSoA8cB/9+ju4E4iPmwzoN3KzzRc0vDYvQo7u/lslb/QY6fQRe7UJDLvu0zAiGmMqjUX/r5JFgplWqDDpFzq14t0V/f4Fe9hcMcx2quDJW6X0SIar+yGJ1rLx6HwmJfirG7ott2JNcCQexUEL7bezAcPPdU0uLlYbJjsokOBRzlrh3fiA8mwLURewbzkL32utMIWNc4EVCbas9s1n8qSpweK5racH45GR1FvHb+f5Vql+1mgcAwk4zsSWs1LMFeAJee/i5KrdvlFaz04FPzFKRl3s34QRmVOfLg6P6L4u6A08gH</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"; }
