@@ -51,7 +51,7 @@ namespace Brarero {
         /// Ticks once a second but only refreshes the server clock while the window is visible, not
         /// minimized and showing the events tab.
         /// </summary>
-        readonly System.Windows.Forms.Timer edgeTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        readonly System.Windows.Forms.Timer clockTimer = new System.Windows.Forms.Timer { Interval = 1000 };
         readonly Label serverClock = new Label(), calendarHelp = new Label();
         readonly Label[] weekdays = new Label[7];
         /// <summary>
@@ -98,8 +98,6 @@ namespace Brarero {
         readonly object progressLock = new object();
         string pendingStatus;
         int pendingPercent;
-        readonly Color gold = Skin.Cream;
-        readonly Color slate = Skin.PaperLight;
         readonly string[] args;
         readonly float scale;
         Image artwork;
@@ -195,15 +193,15 @@ namespace Brarero {
         /// <summary>
         /// Adds the control to the given parent, or to the form itself when parent is null.
         /// </summary>
-        void Bounds(Control c, int x, int y, int w, int h, Control parent = null) { c.SetBounds(S(x), S(y), S(w), S(h)); (parent ?? (Control)this).Controls.Add(c); }
+        void Place(Control c, int x, int y, int w, int h, Control parent = null) { c.SetBounds(S(x), S(y), S(w), S(h)); (parent ?? this).Controls.Add(c); }
         /// <summary>
         /// Copies the parent's back color so labels blend into panels; top-level labels use the
         /// window background.
         /// </summary>
-        void Label(Label c, string text, int x, int y, int w, int h, float px, bool bold = false, Control parent = null) { c.Text = text; c.Font = F(px, bold); c.ForeColor = Skin.Ink; c.BackColor = parent == null ? Skin.Background : parent.BackColor; c.AutoEllipsis = true; Bounds(c, x, y, w, h, parent); }
+        void Label(Label c, string text, int x, int y, int w, int h, float px, bool bold = false, Control parent = null) { c.Text = text; c.Font = F(px, bold); c.ForeColor = Skin.Ink; c.BackColor = parent == null ? Skin.Background : parent.BackColor; c.AutoEllipsis = true; Place(c, x, y, w, h, parent); }
         SkinButton Button(string text, int x, int y, int w, int h, Action action, Control parent = null, bool outline = false) {
-            var b = new SkinButton { Text = text, Font = F(15, true), ForeColor = gold, Outline = outline };
-            Bounds(b, x, y, w, h, parent); b.Click += (s,e) => action(); return b;
+            var b = new SkinButton { Text = text, Font = F(15, true), ForeColor = Skin.Cream, Outline = outline };
+            Place(b, x, y, w, h, parent); b.Click += (s,e) => action(); return b;
         }
         public SkinWindow(string[] arguments) : this(arguments, null, null) { }
         /// <summary>
@@ -237,14 +235,13 @@ namespace Brarero {
             // edge, the bottom edge and some texts outside the artwork.
             Text = "SoltaLin";
             AutoScaleMode = AutoScaleMode.None; FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen;
-            BackColor = Skin.Background; ForeColor = gold; Font = F(15); DoubleBuffered = true;
+            BackColor = Skin.Background; ForeColor = Skin.Cream; Font = F(15); DoubleBuffered = true;
             ClientSize = new Size(S(1120), S(750)); SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-            Assembly currentAssembly = typeof(Program).Assembly;
             // The artwork is copied into a new Bitmap so the resource stream can be closed, since
             // an image from Image.FromStream needs its stream kept open.
-            using (Stream resource = currentAssembly.GetManifestResourceStream("Brarero.skin")) using (Image sourceArtwork = Image.FromStream(resource)) artwork = new Bitmap(sourceArtwork);
-            var brand = new Brand { AccessibleName = "BrareroOT" }; Bounds(brand, 502, 8, 116, 106);
+            using (Stream resource = typeof(Program).Assembly.GetManifestResourceStream("Brarero.skin")) using (Image sourceArtwork = Image.FromStream(resource)) artwork = new Bitmap(sourceArtwork);
+            var brand = new Brand { AccessibleName = "BrareroOT" }; Place(brand, 502, 8, 116, 106);
             // The drag handler releases mouse capture and forwards a message to this window's
             // handle; it only reacts to the left button.
             MouseEventHandler drag = (s,e) => { if(e.Button==MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, 0); } };
@@ -264,69 +261,69 @@ namespace Brarero {
             }
             Label(online, "CONNECTING TO BRARERO...", 648, 45, 349, 28, 12); online.TextAlign = ContentAlignment.MiddleRight;
 
-            feedRetry.Font = F(13, true); feedRetry.AccessibleName = "Retry news and events"; Bounds(feedRetry, 202, 42, 168, 34);
+            feedRetry.Font = F(13, true); feedRetry.AccessibleName = "Retry news and events"; Place(feedRetry, 202, 42, 168, 34);
             feedRetry.Visible = false; feedRetry.Click += (s,e) => RequestFeed();
             // The hero artwork is drawn from the full cached bitmap, which this form owns and
             // disposes.
-            hero = new Artwork(artwork, new Rectangle(0,0,artwork.Width,artwork.Height)); Bounds(hero, 24, 134, 690, 388);
-            var rightPanel = new SkinPanel { GoldBorder = true }; Bounds(rightPanel, 734, 134, 362, 471);
+            hero = new Artwork(artwork, new Rectangle(0,0,artwork.Width,artwork.Height)); Place(hero, 24, 134, 690, 388);
+            var rightPanel = new SkinPanel { GoldBorder = true }; Place(rightPanel, 734, 134, 362, 471);
             var updates = new Label(); Label(updates, "LATEST UPDATES", 24, 23, 314, 33, 16, true, rightPanel); updates.ForeColor = Skin.Gold;
             rightPanel.Paint += (s,e) => Skin.Rule(e.Graphics, new Rectangle(S(24), S(64), S(314), 1));
             Label(newsDate, "Official news", 24, 80, 314, 23, 13, false, rightPanel); newsDate.ForeColor = Skin.Muted;
             Label(newsTitle, "Welcome to Brarero", 24, 108, 314, 64, 24, true, rightPanel); newsTitle.Font = F(24, true, "Georgia");
             newsBody.Font = F(17); newsBody.ForeColor = Skin.Ink; newsBody.Text = "Loading official news and updates...";
-            Bounds(newsBody, 24, 180, 314, 217, rightPanel);
+            Place(newsBody, 24, 180, 314, 217, rightPanel);
             // When no feed or no news is loaded, null is passed and FeedClient.NewsUrl decides the
             // target.
             Button("READ MORE", 24, 414, 137, 35, () => Open(FeedClient.NewsUrl(feed != null && feed.news.Length>0 ? feed.news[newsIndex].url : null)), rightPanel);
             Button("‹", 215, 414, 36, 35, () => News(-1), rightPanel); Button("›", 302, 414, 36, 35, () => News(1), rightPanel);
             Label(page, "", 253, 415, 47, 33, 13, false, rightPanel); page.TextAlign = ContentAlignment.MiddleCenter;
 
-            var pets = new SkinPanel { BackColor = Skin.Surface }; Bounds(pets, 24, 535, 690, 70);
+            var boostPanel = new SkinPanel { BackColor = Skin.Surface }; Place(boostPanel, 24, 535, 690, 70);
             // Builds two identical columns, creature at x = 15 and boss at x = 357, each with a
             // heading, a 52 px image and a name.
             foreach (bool boss in new[]{false,true}) {
                 int x = boss ? 357 : 15;
-                var part = new Label(); Label(part, boss ? "BOOSTED BOSS" : "BOOSTED CREATURE", x + 65, 9, 242, 19, 12, true, pets);
+                var part = new Label(); Label(part, boss ? "BOOSTED BOSS" : "BOOSTED CREATURE", x + 65, 9, 242, 19, 12, true, boostPanel);
                 part.ForeColor = Skin.Accent;
                 // The fields are typed as PictureBox but hold BoostSprite instances; BoostControls
                 // casts them back to set frames.
-                var image = (PictureBox)(boss ? boostBossImage : boostCreatureImage); image.BackColor = Skin.Surface; image.SizeMode = PictureBoxSizeMode.Zoom; Bounds(image, x, 9, 52, 52, pets);
+                var image = boss ? boostBossImage : boostCreatureImage; image.BackColor = Skin.Surface; image.SizeMode = PictureBoxSizeMode.Zoom; Place(image, x, 9, 52, 52, boostPanel);
                 var name = boss ? boostBossName : boostCreatureName;
-                Label(name, "", x + 65, 28, 242, 31, 17, true, pets); name.TextAlign = ContentAlignment.MiddleLeft;
+                Label(name, "", x + 65, 28, 242, 31, 17, true, boostPanel); name.TextAlign = ContentAlignment.MiddleLeft;
                 name.AccessibleName = boss ? "Boosted boss" : "Boosted creature";
             }
             var discord = Button("DISCORD", 24, 701, 120, 31, () => Open("https://discord.gg/example-invite")); discord.Glyph = "discord"; discord.Font = F(12, true); discord.AccessibleName = "Discord"; tips.SetToolTip(discord, T("Join the Brarero community"));
             var website = Button("WEBSITE", 154, 701, 106, 31, () => Open("https://brarero.example/")); website.Glyph = "world"; website.Font = F(12, true); website.AccessibleName = "Website";
             var coins = Button("COINS", 270, 701, 116, 31, () => Open("https://brarero.example/shop.php")); coins.Glyph = "coins"; coins.Font = F(12, true); coins.AccessibleName = "Brarero Coins";
             discord.GoldBorder = website.GoldBorder = coins.GoldBorder = true;
-            calendarButton.Glyph = "calendar"; Bounds(calendarButton, 398, 701, 38, 31);
+            calendarButton.Glyph = "calendar"; Place(calendarButton, 398, 701, 38, 31);
             calendarButton.Click += (s,e) => ShowTab(!eventsView.Visible);
-            eventsView.BackColor = Skin.Panel; Bounds(eventsView, 24, 132, 1072, 553); eventsView.Visible = false;
+            eventsView.BackColor = Skin.Panel; Place(eventsView, 24, 132, 1072, 553); eventsView.Visible = false;
             // Month navigation only changes the month field and redraws; events come from the
             // already loaded feed.
             Button("‹", 367, 18, 40, 33, () => { month = month.AddMonths(-1); Calendar(); }, eventsView, true);
             Button("›", 664, 18, 40, 33, () => { month = month.AddMonths(1); Calendar(); }, eventsView, true);
             monthLabel.Font = F(22, true, "Georgia"); monthLabel.ForeColor = Skin.Ink; monthLabel.BackColor = Skin.Panel; monthLabel.TextAlign = ContentAlignment.MiddleCenter;
-            Bounds(monthLabel, 414, 17, 244, 33, eventsView);
+            Place(monthLabel, 414, 17, 244, 33, eventsView);
             Label(serverClock, "", 807, 18, 242, 31, 13, false, eventsView); serverClock.ForeColor = Skin.Muted; serverClock.TextAlign = ContentAlignment.MiddleRight;
             calendar.ColumnCount = 7; calendar.RowCount = 7; calendar.CellBorderStyle = TableLayoutPanelCellBorderStyle.None; calendar.Padding = new Padding(1,1,0,0); calendar.BackColor = Skin.Border;
             for(int i=0;i<7;i++) { calendar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100f/7)); calendar.RowStyles.Add(new RowStyle(SizeType.Percent,i==0 ? 7f : 15.5f)); }
-            Bounds(calendar, 20, 66, 1032, 424, eventsView);
+            Place(calendar, 20, 66, 1032, 424, eventsView);
             InitializeCalendar();
             calendarHelp.Font = F(13); calendarHelp.ForeColor = Skin.Muted; calendarHelp.BackColor = Skin.Panel; calendarHelp.TextAlign = ContentAlignment.MiddleLeft;
-            Bounds(calendarHelp, 20, 506, 850, 32, eventsView);
+            Place(calendarHelp, 20, 506, 850, 32, eventsView);
             Button("Close", 930, 506, 122, 32, () => ShowTab(false), eventsView, true);
 
-            var footer = new SkinPanel { BackColor = Skin.Surface }; Bounds(footer, 24, 622, 1072, 65);
+            var footer = new SkinPanel { BackColor = Skin.Surface }; Place(footer, 24, 622, 1072, 65);
             // These are hidden as a group when the events tab is shown and restored when it
             // closes.
-            newsControls = new Control[]{ hero, rightPanel, pets, footer };
+            newsControls = new Control[]{ hero, rightPanel, boostPanel, footer };
             Label(status, "Preparing automatic updates...", 22, 7, 720, 20, 15, true, footer);
             Label(version, "Launcher " + BuildInfo.DisplayVersion, 22, 44, 720, 16, 11, false, footer); version.ForeColor = Skin.Ink;
             Label(percent, "0%", 710, 22, 66, 22, 14, true, footer); percent.TextAlign = ContentAlignment.MiddleRight;
-            Bounds(bar, 22, 29, 681, 9, footer);
-            play.Primary = true; PlayText("UPDATING"); play.ForeColor = gold; play.Enabled = false; Bounds(play, 800, 7, 251, 51, footer);
+            Place(bar, 22, 29, 681, 9, footer);
+            play.Primary = true; PlayText("UPDATING"); play.ForeColor = Skin.Cream; play.Enabled = false; Place(play, 800, 7, 251, 51, footer);
             // In preview without an injected runner PLAY does nothing. After a verified update it
             // launches; otherwise it acts as RETRY, reloading the feed and restarting the update.
             play.Click += (s,e) => { if (preview && updateRunner == null) return; if (ready) Launch(); else { RequestFeed(); Check(); } };
@@ -357,11 +354,11 @@ namespace Brarero {
             // replaces these texts with translations. Calendar cells and empty controls are
             // skipped.
             foreach (Control c in Descendants(this)) if (!specialText.Contains(c) && !calendar.Contains(c) && !string.IsNullOrEmpty(c.Text)) captions[c] = c.Text;
-            edgeTimer.Tick += (s,e) => {
+            clockTimer.Tick += (s,e) => {
                 if (!Visible || WindowState == FormWindowState.Minimized) return;
                 if (eventsView.Visible) { string clock = FeedClient.ServerNow().ToString("yyyy-MM-dd  HH:mm") + " BRT"; if (serverClock.Text != clock) serverClock.Text = clock; }
             };
-            edgeTimer.Start();
+            clockTimer.Start();
             // Applies the start-up language to everything built so far and fills status, news and
             // calendar texts.
             ChangeLanguage(lang);
@@ -394,7 +391,7 @@ namespace Brarero {
         }
         protected override void Dispose(bool disposing) {
             if (disposing) {
-                edgeTimer.Dispose();
+                clockTimer.Dispose();
                 refresh.Dispose(); progressTimer.Dispose(); gameWaitTimer.Dispose(); tips.Dispose();
                 // Sprite images and the artwork copy are owned here and freed with the form.
                 if (boostCreatureImage.Image != null) boostCreatureImage.Image.Dispose(); if (boostBossImage.Image != null) boostBossImage.Image.Dispose();
@@ -530,7 +527,7 @@ namespace Brarero {
                 weekdays[i] = head; calendar.Controls.Add(head, i, 0);
             }
             for (int i=0;i<42;i++) {
-                CalendarDay day = new CalendarDay { Dock = DockStyle.Fill, Margin = cellMargin, Font = F(12), BackColor = slate, ForeColor = Skin.Ink };
+                CalendarDay day = new CalendarDay { Dock = DockStyle.Fill, Margin = cellMargin, Font = F(12), BackColor = Skin.PaperLight, ForeColor = Skin.Ink };
                 day.Click += DayClicked; dates[i] = day; calendar.Controls.Add(day, i % 7, i / 7 + 1);
             }
             calendar.ResumeLayout();
@@ -579,7 +576,7 @@ namespace Brarero {
                 cell.Events = items;
                 cell.Overflow = lang == "pt" ? "mais" : lang == "es" ? "más" : "more";
                 // Days from the neighbouring months are dimmed so the shown month stands out.
-                cell.BackColor = day.Month == month.Month ? slate : Skin.PaperDim;
+                cell.BackColor = day.Month == month.Month ? Skin.PaperLight : Skin.PaperDim;
                 cell.ForeColor = day.Month==month.Month ? Skin.Ink : Skin.Muted;
                 // Shows the day number, then the first event name and "+N" for the rest, e.g.
                 // three events give "+2".
