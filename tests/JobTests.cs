@@ -1,4 +1,4 @@
-// One test for each job in JOBS.md, through the window and classes as the launcher joins them.
+// One test for each job the launcher does, through the window and classes as the launcher joins them.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
